@@ -4,6 +4,8 @@ using System.Windows.Threading;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Newtonsoft.Json;
 
+[assembly: BootstrapperApplication(typeof(GalsaRex.CustomBA))]
+
 namespace GalsaRex
 {
     public class CustomBA : BootstrapperApplication

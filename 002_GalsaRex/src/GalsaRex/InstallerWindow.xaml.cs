@@ -47,6 +47,11 @@ namespace GalsaRex
             }
         }
 
+        private void OnInstall(object sender, RoutedEventArgs e)
+        {
+            _dataContext.Install();
+        }
+
         private void Root_ContentRendered(object sender, EventArgs e)
         {
             this.InvalidateVisual();
