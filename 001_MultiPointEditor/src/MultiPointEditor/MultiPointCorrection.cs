@@ -38,9 +38,7 @@ namespace MultiPointEditor
             if (_args.Length >= 5)
                 if (!int.TryParse(_args[4], out layers))
                     layers = 17;
-            // Replace changes every ".txz" in the path, not only the extension. A source path
-            // without it yields that same path as the target.
-            GenerateCorrection(CorrectionType.Fc3_PositionalCorrection, _args[1].Replace(".txz", ".fc3"), rows, columns, layers);
+            GenerateCorrection(CorrectionType.Fc3_PositionalCorrection, Path.ChangeExtension(_args[1], ".fc3"), rows, columns, layers);
         }
         public void GenerateCt5()
         {
@@ -52,23 +50,23 @@ namespace MultiPointEditor
                 if (_args[2] == "1")
                     hasZDimension = true;
             }
-            GenerateCorrection(CorrectionType.Ct5_VariotherCorrection, _args[1].Replace(".txz", ".ct5"), 257, 257, hasZDimension ? 17 : 1);
+            GenerateCorrection(CorrectionType.Ct5_VariotherCorrection, Path.ChangeExtension(_args[1], ".ct5"), 257, 257, hasZDimension ? 17 : 1);
         }
         public void GenerateGcd()
         {
-            GenerateCorrection(CorrectionType.Gcd_DefaultCorrection, _args[1].Replace(".txz", ".gcd"));
+            GenerateCorrection(CorrectionType.Gcd_DefaultCorrection, Path.ChangeExtension(_args[1], ".gcd"));
         }
         public void GenerateXml()
         {
-            GenerateCorrection(CorrectionType.Xml_MarkJobCorrection, _args[1].Replace(".txz", ".xml"));
+            GenerateCorrection(CorrectionType.Xml_MarkJobCorrection, Path.ChangeExtension(_args[1], ".xml"));
         }
         public void GenerateCtb()
         {
-            GenerateCorrection(CorrectionType.CtbCorrection, _args[1].Replace(".txz", ".ctb"));
+            GenerateCorrection(CorrectionType.CtbCorrection, Path.ChangeExtension(_args[1], ".ctb"));
         }
         public void GenerateUcf()
         {
-            GenerateCorrection(CorrectionType.UcfCorrection, _args[1].Replace(".txz", ".ucf"));
+            GenerateCorrection(CorrectionType.UcfCorrection, Path.ChangeExtension(_args[1], ".ucf"));
         }
         /// <summary>
         /// Interpolation runs only when at least one size is given. Missing sizes then fall back to
@@ -137,7 +135,7 @@ namespace MultiPointEditor
             _fieldCorrection = new FieldCorrection(cType);
             _fieldCorrection.Import(src);
             _fieldCorrection.Interpolate(columns, rows, layers);
-            string path = src.Replace(".txz", ".pc3");
+            string path = Path.ChangeExtension(src, ".pc3");
             _fieldCorrection.Save(path);
             Console.WriteLine(path + " successfully converted");
         }

@@ -63,6 +63,7 @@ namespace GalsaRex
                 }
                 this.Engine.Log(LogLevel.Verbose, stringBuilder.ToString());
                 this.Engine.Quit(1603);
+                return;
             }
 
             // This blocks until MainWindow_Closing calls InvokeShutdown; only then does Quit(0)
