@@ -102,13 +102,10 @@ namespace MultiPointEditor
             }
             catch (Exception ex)
             {
-                string s = "";
                 string message = "The following error has occurred:\n";
                 // Collects the message of every nested exception, outermost first.
                 while (ex != null)
                 {
-                    if (s == "")
-                        s = ex.Message;
                     message += "\n" + ex.Message;
                     ex = ex.InnerException;
                 }
