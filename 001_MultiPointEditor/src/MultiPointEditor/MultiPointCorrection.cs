@@ -131,8 +131,7 @@ namespace MultiPointEditor
                 if (!int.TryParse(_args[5], out layers))
                     layers = 17;
 
-            CorrectionType cType = CorrectionType.Pc3_PowerCorrection;
-            _fieldCorrection = new FieldCorrection(cType);
+            _fieldCorrection = new FieldCorrection(CorrectionType.Pc3_PowerCorrection);
             _fieldCorrection.Import(src);
             _fieldCorrection.Interpolate(columns, rows, layers);
             string path = Path.ChangeExtension(src, ".pc3");
@@ -304,14 +303,14 @@ namespace MultiPointEditor
             string[] lines = cfg.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var line in lines)
             {
-                var tmp = line.Split('=');
-                if (line[0] != '/' && tmp.Length >= 2)
+                var keyValue = line.Split('=');
+                if (line[0] != '/' && keyValue.Length >= 2)
                 {
-                    switch (tmp[0])
+                    switch (keyValue[0])
                     {
                         case "XYMaxGalvoAngles":
                             {
-                                if (!double.TryParse(tmp[1].Replace(".", ds), out double val))
+                                if (!double.TryParse(keyValue[1].Replace(".", ds), out double val))
                                     val = 22.5;
                                 // Degrees to radians, with the same angle for both axes: 22.5
                                 // gives about 0.3927.
@@ -321,7 +320,7 @@ namespace MultiPointEditor
                             break;
                         case "MaxLensTravel":
                             {
-                                if (!double.TryParse(tmp[1].Replace(".", ds), out double val))
+                                if (!double.TryParse(keyValue[1].Replace(".", ds), out double val))
                                     val = 11;
                                 // 11 becomes 11000. This key and taxiscalfactor set the same
                                 // field, so whichever line comes last wins.
@@ -330,7 +329,7 @@ namespace MultiPointEditor
                             break;
                         case "taxiscalfactor":
                             {
-                                if (!double.TryParse(tmp[1].Replace(".", ds), out double val))
+                                if (!double.TryParse(keyValue[1].Replace(".", ds), out double val))
                                     val = 0;
                                 // Zero or an unparsable value falls back to 11, which also avoids
                                 // division by zero. Otherwise the travel is 65536 / factor,
