@@ -31,19 +31,19 @@ namespace GalsaRex
 
         private void OnOpenPath(object sender, RoutedEventArgs e)
         {
-            var window = base.DataContext as InstallerWindowViewModel;
+            var viewModel = base.DataContext as InstallerWindowViewModel;
 
-            var path = new System.Windows.Forms.FolderBrowserDialog();
+            var dialog = new System.Windows.Forms.FolderBrowserDialog();
 
-            var folder = window.InstallFolder;
+            var folder = viewModel.InstallFolder;
             // A blank folder is not passed on, so the dialog opens at its own default.
             if (!string.IsNullOrWhiteSpace(folder))
             {
-                path.SelectedPath = folder;
+                dialog.SelectedPath = folder;
             }
-            if (path.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                window.InstallFolder = path.SelectedPath;
+                viewModel.InstallFolder = dialog.SelectedPath;
             }
         }
 
