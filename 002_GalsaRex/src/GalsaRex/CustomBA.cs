@@ -33,7 +33,7 @@ namespace GalsaRex
                 _installerWindowViewModel = new InstallerWindowViewModel(this, noGui);
                 // The view model closes through the same handler as the window but passes null
                 // event args, so the Cancel branch there cannot veto that close.
-                _installerWindowViewModel.Close = () => MainWindow_Closing(_installerWindowViewModel, null);
+                _installerWindowViewModel.Close = () => InstallerWindow_Closing(_installerWindowViewModel, null);
 
                 // Detection is started before any window exists and runs whether or not a GUI is
                 // shown.
@@ -48,7 +48,7 @@ namespace GalsaRex
                     // The window handle is created before Show so GetMainWindowHandle already
                     // returns a valid handle while the window is still hidden.
                     _installerUIWindowHandle = new System.Windows.Interop.WindowInteropHelper(_installerWindow).EnsureHandle();
-                    _installerWindow.Closing += MainWindow_Closing;
+                    _installerWindow.Closing += InstallerWindow_Closing;
                     _installerWindow.Show();
                 }
             }
@@ -66,7 +66,7 @@ namespace GalsaRex
                 return;
             }
 
-            // This blocks until MainWindow_Closing calls InvokeShutdown; only then does Quit(0)
+            // This blocks until InstallerWindow_Closing calls InvokeShutdown; only then does Quit(0)
             // run.
             Dispatcher.Run();
 
@@ -89,7 +89,7 @@ namespace GalsaRex
             return this._installerUIWindowHandle;
         }
 
-        private void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void InstallerWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // A finished setup, or one that needs no abort warning, goes straight to dispatcher
             // shutdown without asking.
